@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
+using Serializer = ProtoBuf.Serializer;
 
 namespace LegionArena.UbisoftPlugin
 {
