@@ -57,6 +57,11 @@ namespace LegionArena.UbisoftPlugin
             }
 
             var games = await GetUbisoftGames();
+            // A failed read is reported, and the cache is left as it is.
+            if (games == null)
+            {
+                return new GameList { IsCompleted = false, GamesMetadata = Enumerable.Empty<GameInfo>() };
+            }
             // When logged out only installed games are listed, and the cache written below then
             // holds just those.
             if (!await IsConnectedAsync())
@@ -79,9 +84,9 @@ namespace LegionArena.UbisoftPlugin
                         game.LastActivity = cachedGame.LastActivity;
                         game.PlayCount = cachedGame.PlayCount;
                         game.Playtime = cachedGame.Playtime;
-                        // A fresh read only reports Installed or Uninstalled; when not installed,
-                        // the cached status wins, so a state set elsewhere survives the refresh.
-                        if (game.Status != GameStatusType.Installed) game.Status = cachedGame.Status;
+                        // A fresh read only reports Installed or Uninstalled; a cached status other
+                        // than Installed wins over Uninstalled, so a state set elsewhere survives.
+                        if (game.Status != GameStatusType.Installed && cachedGame.Status != GameStatusType.Installed) game.Status = cachedGame.Status;
                     }
                     return game;
                 }).ToList();
@@ -157,7 +162,7 @@ namespace LegionArena.UbisoftPlugin
 
         protected override async Task<IEnumerable<GameInfo>> GetInstalledGames()
         {
-            var games = await GetUbisoftGames();
+            var games = await GetUbisoftGames() ?? Enumerable.Empty<GameInfo>();
             games = games.Where(game => game.Status == GameStatusType.Installed);
             // With nothing installed the semaphore is never taken.
             if (games.Count() <= 0) return Enumerable.Empty<GameInfo>();
@@ -204,7 +209,7 @@ namespace LegionArena.UbisoftPlugin
         private Task<IEnumerable<GameInfo>> GetUbisoftGames()
         {
             // The file and registry reads run off the calling thread; any failure is logged and
-            // yields an empty list instead of throwing.
+            // yields null instead of throwing.
             return Task.Run(() =>
             {
                 try
@@ -218,6 +223,7 @@ namespace LegionArena.UbisoftPlugin
                 catch (Exception e)
                 {
                     Logger.Exception("Cannot get ubisoft games from local config file.", e);
+                    return null;
                 }
                 return Enumerable.Empty<GameInfo>();
             });

@@ -139,6 +139,11 @@ namespace LegionArena.UbisoftPlugin.Tests
             InstallLauncher((1, $"root: {{name: Quest, {Start}}}"));
             await ListGames();
             await (await CreateLibrary()).LaunchGameAsync("1");
+            var file = Path.Combine(temp, "launcher", "cache", "configuration", "configurations");
+            var saved = File.ReadAllBytes(file);
+            File.WriteAllText(file, "malformed");
+            Assert.False((await (await CreateLibrary()).GetLatestGamesAsync()).IsCompleted);
+            File.WriteAllBytes(file, saved);
 
             var game = Assert.Single(await ListGames());
 
@@ -163,7 +168,7 @@ namespace LegionArena.UbisoftPlugin.Tests
         }
 
         [Fact]
-        public async Task LoggedOutListsInstalledGamesAndCachedStatusWins()
+        public async Task LoggedOutListsInstalledGamesAndUninstallIsSeen()
         {
             InstallLauncher((1, $"root: {{name: Quest, {Start}}}"), (2, $"root: {{name: Racer, {Start}}}"));
             InstallGame(2);
@@ -172,7 +177,7 @@ namespace LegionArena.UbisoftPlugin.Tests
 
             await ListGames();
             Directory.Delete(Path.Combine(temp, "games", "2"));
-            Assert.Equal(GameStatusType.Installed, (await ListGames()).Single(g => g.Id == "2").Status);
+            Assert.Equal(GameStatusType.Uninstalled, (await ListGames()).Single(g => g.Id == "2").Status);
             Assert.Empty(await (await CreateLibrary()).GetInstalledGamesAsync());
         }
 
