@@ -22,13 +22,13 @@ namespace LegionArena.UbisoftPlugin
     {
         private readonly IRegistry registry32;
         private readonly IRegistry registry64;
-        private const string UBISOFT_DATA_PEOTECTION_KEY = "UbisoftCachedData";
+        private const string UBISOFT_DATA_PROTECTION_KEY = "UbisoftCachedData";
         private const string UBISOFT_REGISTRY_PATH = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Uplay";
         private const string UBISOFT_GAME_REGISTRY_PATH = @"SOFTWARE\ubisoft\Launcher\Installs\";
         private const string UBISOFT_CONFIGURATION_PATH = @"cache\configuration\configurations";
         private const string UBISOFT_GAME_INSTALLED_KEY = "InstallDir";
         private const string UBISOFT_REGISTRY_KEY = "InstallLocation";
-        private const string UBISOFT_IAMGES_BASE_URL = "https://ubistatic3-a.akamaihd.net/orbit/uplay_launcher_3_0/assets/";
+        private const string UBISOFT_IMAGES_BASE_URL = "https://ubistatic3-a.akamaihd.net/orbit/uplay_launcher_3_0/assets/";
         private const string LEGION_ARENA_REGISTRY = @"SOFTWARE\Evritra\LegionArena\Ubisoft";
         private const string UBISOFT_LOGIN_KEY = "isLoggedIn";
 
@@ -40,7 +40,7 @@ namespace LegionArena.UbisoftPlugin
 
         public override string Name => "ubisoft";
 
-        protected override string StorageKey => UBISOFT_DATA_PEOTECTION_KEY;
+        protected override string StorageKey => UBISOFT_DATA_PROTECTION_KEY;
 
         public override event Action<Action> GameInstalling;
         
@@ -92,7 +92,7 @@ namespace LegionArena.UbisoftPlugin
                 }).ToList();
                 // The merged list replaces the cache wholesale; games gone from the config file
                 // are dropped from storage here.
-                await dataProtectionStorage.WriteAsync(UBISOFT_DATA_PEOTECTION_KEY, Games);
+                await dataProtectionStorage.WriteAsync(UBISOFT_DATA_PROTECTION_KEY, Games);
                 return new GameList
                 {
                     IsCompleted = true,
@@ -307,7 +307,7 @@ namespace LegionArena.UbisoftPlugin
         {
             if (!string.IsNullOrEmpty(sourceImage))
             {
-                return UBISOFT_IAMGES_BASE_URL + sourceImage;
+                return UBISOFT_IMAGES_BASE_URL + sourceImage;
             }
             return sourceImage;
         }
