@@ -274,9 +274,9 @@ namespace LegionArena.UbisoftPlugin
                         // Name and image fields may hold localization keys; a missing localization
                         // block gives an empty map, so every field keeps its raw value.
                         var localization = payload.Localizations?.Default ?? new Dictionary<string, string>();
-                        payload.Root.Name = GetLocationDefaultValue(payload.Root.Name, localization);
-                        payload.Root.BackgroundImage = GetLocationDefaultValue(payload.Root.BackgroundImage, localization);
-                        payload.Root.ThumbImage = GetLocationDefaultValue(payload.Root.ThumbImage, localization);
+                        payload.Root.Name = GetLocalizationDefaultValue(payload.Root.Name, localization);
+                        payload.Root.BackgroundImage = GetLocalizationDefaultValue(payload.Root.BackgroundImage, localization);
+                        payload.Root.ThumbImage = GetLocalizationDefaultValue(payload.Root.ThumbImage, localization);
                         payload.UplayId = oneGameInfo.UplayId;
                         payload.InstallId = oneGameInfo.InstallId;
                         standardSchemas.Add(payload);
@@ -290,7 +290,7 @@ namespace LegionArena.UbisoftPlugin
         /// Returns the localized text when the key is found, otherwise the key itself, so plain
         /// names pass through unchanged.
         /// </summary>
-        private string GetLocationDefaultValue(string key, Dictionary<string, string> loc)
+        private string GetLocalizationDefaultValue(string key, Dictionary<string, string> loc)
         {
             if (!string.IsNullOrEmpty(key) && loc.TryGetValue(key, out string value))
             {
