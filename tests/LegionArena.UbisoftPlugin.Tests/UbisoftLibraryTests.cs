@@ -30,6 +30,8 @@ namespace LegionArena.UbisoftPlugin.Tests
             Directory.Delete(temp, true);
         }
 
+        private string ConfigurationsFile => Path.Combine(temp, "launcher", "cache", "configuration", "configurations");
+
         private async Task<UbisoftLibrary> CreateLibrary()
         {
             var library = new UbisoftLibrary(new WindowsRegistry(RegistryView.Registry32), new WindowsRegistry(RegistryView.Registry64), new DataProtectionStorage(Path.Combine(temp, "storage")));
@@ -39,7 +41,7 @@ namespace LegionArena.UbisoftPlugin.Tests
 
         private void InstallLauncher(params (uint id, string yaml)[] products)
         {
-            var file = Path.Combine(temp, "launcher", "cache", "configuration", "configurations");
+            var file = ConfigurationsFile;
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             Registry.LocalMachine.CreateSubKey(Uninstall).SetValue("InstallLocation", Path.Combine(temp, "launcher"));
             if (products.Length == 0) return;
@@ -139,7 +141,7 @@ namespace LegionArena.UbisoftPlugin.Tests
             InstallLauncher((1, $"root: {{name: Quest, {Start}}}"));
             await ListGames();
             await (await CreateLibrary()).LaunchGameAsync("1");
-            var file = Path.Combine(temp, "launcher", "cache", "configuration", "configurations");
+            var file = ConfigurationsFile;
             var saved = File.ReadAllBytes(file);
             File.WriteAllText(file, "malformed");
             Assert.False((await (await CreateLibrary()).GetLatestGamesAsync()).IsCompleted);
